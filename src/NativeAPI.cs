@@ -1,0 +1,33 @@
+using UnityEngine;
+
+/// <summary>
+/// Outbound callbacks from the scene to the host; the bodies here only log, so these are the points
+/// where the host hears about state changes.
+/// </summary>
+public class NativeAPI {
+    public static void viewWillUpdate() {
+    }
+    public static void unityDidChangeMode(string mode) {
+    }
+    public static void unityDidLoadModel(string path, string error) {
+    }
+    public static void unityDidLoadMotion(string path, string error) {
+    }
+    public static void unityDidSelectRoomItem(string itemId) {
+    }
+    public static void unityDidRemoveRoomItem(string itemId) {
+    }
+    public static void unityDidChangeBackgroundPosition(string pos) {
+    }
+    public static void unityDidChangeBackgroundScale(string scale) {
+    }
+    /// <summary>
+    /// Receives the MediaPlayerEvent type name, for example "ReadyToPlay" or "Stalled", as the
+    /// state string.
+    /// </summary>
+    public static void unityDidChangePlayerState(string itemId, string state) {
+        Debug.Log("State: " + state);
+    }
+    public static void unityDidChangePlayerTime(string itemId, double time, double duration) {
+    }
+}
