@@ -8,18 +8,25 @@ public class NativeAPI {
     public static void viewWillUpdate() {
     }
     public static void unityDidChangeMode(string mode) {
+        Debug.Log("unityDidChangeMode: " + mode);
     }
     public static void unityDidLoadModel(string path, string error) {
+        Debug.Log("unityDidLoadModel: " + path + ", " + error);
     }
     public static void unityDidLoadMotion(string path, string error) {
+        Debug.Log("unityDidLoadMotion: " + path + ", " + error);
     }
     public static void unityDidSelectRoomItem(string itemId) {
+        Debug.Log("unityDidSelectRoomItem: " + itemId);
     }
     public static void unityDidRemoveRoomItem(string itemId) {
+        Debug.Log("unityDidRemoveRoomItem: " + itemId);
     }
     public static void unityDidChangeBackgroundPosition(string pos) {
+        Debug.Log("unityDidChangeBackgroundPosition: " + pos);
     }
     public static void unityDidChangeBackgroundScale(string scale) {
+        Debug.Log("unityDidChangeBackgroundScale: " + scale);
     }
     /// <summary>
     /// Receives the MediaPlayerEvent type name, for example "ReadyToPlay" or "Stalled", as the
@@ -29,5 +36,6 @@ public class NativeAPI {
         Debug.Log("State: " + state);
     }
     public static void unityDidChangePlayerTime(string itemId, double time, double duration) {
+        Debug.Log("unityDidChangePlayerTime: " + itemId + ", " + time + ", " + duration);
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using UnityEngine;
-using UnityEngine.Playables;
 
 /// <summary>
 /// Turns the host's text commands into Scene calls; multi-value commands pack their fields into one
