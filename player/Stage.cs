@@ -26,6 +26,8 @@ public class Stage
     /// <summary>Resets the engine, builds the scene and runs one frame, so every Start has run.</summary>
     public static Stage Build()
     {
+        // Loads the scripts before the engine looks for their [RuntimeInitializeOnLoadMethod]s.
+        typeof(Scene).Assembly.GetTypes();
         FrameLoop.Reset();
         var stage = new Stage();
         var roots = stage.Create();
