@@ -138,7 +138,7 @@ public class Stage
 
         // Templates stay inactive; the rest wakes, the camera rig and the scene object last.
         return new[] { backgroundPictureCanvas, BackgroundCanvas, ForegroundCanvas, OverlayCanvas, uiCanvas,
-            DeviceCamera, eventSystem, CameraRoot, SceneObject };
+            eventSystem, CameraRoot, SceneObject };
     }
 
     /// <summary>Root (item, CanvasGroup) → Adjustor1 → TransformNode → Adjustor2 → Frame → content node,

@@ -5,8 +5,8 @@ using System.Globalization;
 using System.Text;
 using UnityEngine;
 using UnityEngine.UI;
-using UnityEngine.Rendering;
-using UnityEngine.SceneManagement;
+using UnityEngine.XR.ARFoundation;
+using UnityEngine.XR.ARKit;
 using VRM;
 using VRMShaders;
 using UniGLTF;
@@ -186,9 +186,42 @@ public class Scene : MonoBehaviour {
     }
 
     public void StartFaceTracking() {
+        deviceCamera.SetActive(true);
+        deviceCamera.GetComponent<ARFaceManager>().facesChanged += OnFacesChanged;
     }
 
     public void StopFaceTracking() {
+        deviceCamera.GetComponent<ARFaceManager>().facesChanged -= OnFacesChanged;
+        deviceCamera.SetActive(false);
+    }
+
+    /// <summary>
+    /// Each coefficient with a mapping gives its keys (coefficient - minValue) / (maxValue - minValue),
+    /// clamped to 0..1; where several locations drive one key, the larger value stands.
+    /// </summary>
+    void OnFacesChanged(ARFacesChangedEventArgs args) {
+        if (instance == null) {
+            return;
+        }
+        var subsystem = deviceCamera.GetComponent<ARFaceManager>().subsystem;
+        foreach (ARFace face in args.updated) {
+            var values = new Dictionary<BlendShapeKey, float>();
+            foreach (var coefficient in subsystem.GetBlendShapeCoefficients(face)) {
+                if (!blendShapeWeights.ContainsKey(coefficient.blendShapeLocation)) {
+                    continue;
+                }
+                foreach (var weight in blendShapeWeights[coefficient.blendShapeLocation]) {
+                    var value = Mathf.Clamp01((coefficient.coefficient - weight.minValue) / (weight.maxValue - weight.minValue));
+                    if (!values.ContainsKey(weight.key) || values[weight.key] < value) {
+                        values[weight.key] = value;
+                    }
+                }
+            }
+            blendShapeProxy.SetValues(values);
+            if (neck != null) {
+                neck.localRotation = face.transform.localRotation;
+            }
+        }
     }
 
     public void EnableCameraControl() {

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using VRM;
+using UnityEngine.XR.ARKit;
 
 /// <summary>
 /// One contribution of a tracked face value to a VRM expression. An ARKit location may list

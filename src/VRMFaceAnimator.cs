@@ -72,9 +72,8 @@ public class VRMFaceAnimator : MonoBehaviour
 
         // Linear blend weight of frame0: 1 when time equals frame0's time, 0 at frame1's time.
         // Example: frame0 at 0.10 s, frame1 at 0.20 s, time 0.15 gives 0.5 each. When i is 0,
-        // frame0 and frame1 are the same frame, so the divisor is zero and the ratio is not
-        // finite.
-        float frame0Ratio = (motionFrame1.time - time) / (motionFrame1.time - motionFrame0.time);
+        // frame0 and frame1 are the same frame, so it is held whole instead of dividing by zero.
+        float frame0Ratio = frame0 == frame1 ? 1.0f : (motionFrame1.time - time) / (motionFrame1.time - motionFrame0.time);
         float frame1Ratio = 1.0f - frame0Ratio;
 
         var face0 = motionFrame0.facialExpression;

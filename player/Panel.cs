@@ -1,0 +1,11 @@
+// The native file panel's answer: while a panel is open, the next input line is the chosen path and an
+// empty line cancels.
+using SFB;
+
+public static partial class Lines
+{
+    static partial void AnswerPanel(string line, ref bool handled)
+    {
+        handled = StandaloneFileBrowser.Answer(line);
+    }
+}
