@@ -108,27 +108,27 @@ public class VRMAdjustor : MonoBehaviour
         ResetToInitialOrientation();
 
         foreach(var kv in defaultOrientation) {
-            // GetBoneTransform returns null for a bone the avatar lacks, so a model missing any
-            // listed arm, hand, thumb or finger bone throws here.
+            // GetBoneTransform returns null for a bone the avatar lacks (finger bones are optional in
+            // VRM), so missing bones are skipped here and in the loops below.
             var tr = animator.GetBoneTransform(kv.Key);
-            tr.localRotation = kv.Value;
+            if (tr != null) tr.localRotation = kv.Value;
         }
 
         foreach(var bone in leftThumbBones) {
             var tr = animator.GetBoneTransform(bone);
-            tr.localRotation = Quaternion.AngleAxis(leftThumbAngle, leftThumbAxis);
+            if (tr != null) tr.localRotation = Quaternion.AngleAxis(leftThumbAngle, leftThumbAxis);
         }
         foreach(var bone in leftFingerBones) {
             var tr = animator.GetBoneTransform(bone);
-            tr.localRotation = Quaternion.AngleAxis(leftFingerAngle, leftFingerBendAxis);
+            if (tr != null) tr.localRotation = Quaternion.AngleAxis(leftFingerAngle, leftFingerBendAxis);
         }
         foreach(var bone in rightThumbBones) {
             var tr = animator.GetBoneTransform(bone);
-            tr.localRotation = Quaternion.AngleAxis(rightThumbAngle, rightThumbAxis);
+            if (tr != null) tr.localRotation = Quaternion.AngleAxis(rightThumbAngle, rightThumbAxis);
         }
         foreach(var bone in rightFingerBones) {
             var tr = animator.GetBoneTransform(bone);
-            tr.localRotation = Quaternion.AngleAxis(rightFingerAngle, rightFingerBendAxis);
+            if (tr != null) tr.localRotation = Quaternion.AngleAxis(rightFingerAngle, rightFingerBendAxis);
         }
 
         // Move the mid hips bone to its original position, if applicable.

@@ -1,0 +1,84 @@
+using System.Collections;
+using System.Reflection;
+using UnityEngine;
+using Xunit;
+
+/// <summary>J2: VRM models loaded through the real GLB/VRM reader, removed and loaded again.</summary>
+public class AvatarTests
+{
+    static string Placeholder => Application.dataPath + "/Models/AvatarSample_A.vrm";
+
+    [Fact]
+    public void PlaceholderLoadsAtStartAnswersAgainAtOnceAndLoadsAfterRemoval()
+    {
+        using var output = new Output();
+        var stage = Stage.Build();
+        stage.Frames(1);
+        Assert.Contains($"unityDidLoadModel: {Placeholder}, ", output.Lines);
+        var instance = stage.Scene.instance;
+        var eye = instance.GetComponent<Animator>().GetBoneTransform(HumanBodyBones.LeftEye);
+        Assert.Equal("LeftEye", eye.name);
+        Assert.Same(instance.transform, eye.root);
+        // The file's eye sits at z = -0.08: VRM 0.x faces -Z, Unity +Z.
+        Assert.True(eye.position.z > 0.07f);
+        var body = instance.GetComponentInChildren<Renderer>();
+        Assert.True(body.enabled);
+        Assert.Equal(1.6f, body.bounds.size.y, 3);
+
+        output.Clear();
+        stage.Run("API_LoadVRM " + Placeholder);
+        Assert.Equal(new[] { $"unityDidLoadModel: {Placeholder}, " }, output.Starting("unityDidLoadModel"));
+        Assert.Same(instance, stage.Scene.instance);
+
+        stage.Run("API_RemoveModel");
+        Assert.True(stage.Scene.instance == null && instance == null);
+        stage.Run("API_LoadVRM " + Placeholder);
+        Assert.False(stage.Scene.instance == null);
+        Assert.NotSame(instance, stage.Scene.instance);
+    }
+
+    [Theory]
+    [InlineData("missing.vrm", "Could not find file")]
+    [InlineData("room.png", "room.png is not a glTF binary")]
+    [InlineData("motion.glb", "motion.glb has no VRM extension")]
+    public void LoadFailureReportsItsReason(string file, string reason)
+    {
+        using var output = new Output();
+        var stage = Stage.Build();
+        stage.Run("API_LoadVRM " + TestSupport.Data(file));
+        var line = Assert.Single(output.Starting($"unityDidLoadModel: {TestSupport.Data(file)}, "));
+        Assert.StartsWith($"unityDidLoadModel: {TestSupport.Data(file)}, Failed to load model: ", line);
+        Assert.Contains(reason, line);
+        Assert.True(stage.Scene.instance == null);
+    }
+
+    [Fact]
+    public void ArKitNamedGroupsGetPerfectSyncAndALaterLoadCancelsTheRunningOne()
+    {
+        using var output = new Output();
+        var stage = Stage.Build();
+        var sync = TestSupport.Data("sync.vrm");
+        stage.Run("API_SetModel " + sync);
+        Assert.Contains($"unityDidLoadModel: {Placeholder}, Canceled", output.Lines);
+        Assert.Contains($"unityDidLoadModel: {sync}, ", output.Lines);
+        Assert.Same(VRMARKitShapeWeight.vrmPerfectSyncARKitShapeMappings, Mapping(stage));
+        stage.Run("API_SetModel " + Placeholder);
+        Assert.Same(VRMARKitShapeWeight.vrmARKitShapeMappings, Mapping(stage));
+    }
+
+    [Fact]
+    public void ModelWithoutFingersLoadsInTheDefaultPose()
+    {
+        using var output = new Output();
+        var stage = Stage.Build();
+        var path = TestSupport.Data("nofingers.vrm");
+        stage.Run("wait 0.1", "API_SetModel " + path);
+        Assert.Contains($"unityDidLoadModel: {path}, ", output.Lines);
+        var animator = stage.Scene.instance.GetComponent<Animator>();
+        Assert.Null(animator.GetBoneTransform(HumanBodyBones.LeftIndexProximal));
+        Assert.True(animator.GetBoneTransform(HumanBodyBones.LeftUpperArm).localRotation == Quaternion.AngleAxis(75, Vector3.forward));
+    }
+
+    static IDictionary Mapping(Stage stage) =>
+        (IDictionary)typeof(Scene).GetField("blendShapeWeights", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(stage.Scene);
+}
