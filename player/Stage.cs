@@ -62,6 +62,7 @@ public class Stage
         Editor = SceneObject.GetComponent<EditorPlayer>();
 
         CameraRoot = Make("CameraRoot", null, typeof(CameraController));
+        CameraController = CameraRoot.GetComponent<CameraController>();
         CameraRotation = Make("CameraRotation", CameraRoot);
         CameraOffset = Make("CameraOffset", CameraRotation);
         CameraDistance = Make("CameraDistance", CameraOffset);
@@ -109,7 +110,6 @@ public class Stage
         OverlayImagePrefab = Make("OverlayImage", null, typeof(OverlayImage));
         OverlayImagePrefab.GetComponent<OverlayImage>().image = Make("Image", OverlayImagePrefab, typeof(Image)).GetComponent<Image>();
 
-        CameraController = CameraRoot.GetComponent<CameraController>();
         CameraController.cameraRoot = CameraRoot;
         CameraController.cameraRotation = CameraRotation;
         CameraController.cameraOffset = CameraOffset;
