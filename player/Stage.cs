@@ -29,6 +29,7 @@ public class Stage
         // Loads the scripts before the engine looks for their [RuntimeInitializeOnLoadMethod]s.
         typeof(Scene).Assembly.GetTypes();
         FrameLoop.Reset();
+        GlobalSettings.density = 1f;
         var stage = new Stage();
         var roots = stage.Create();
         foreach (var root in roots) root.SetActive(true);

@@ -22,6 +22,7 @@ public class CameraController : MonoBehaviour
     float minDistance = 1.5f;
 
     float initialDistance = 8f;
+    float initialScaleZ;
     Vector3 initialPosition = new Vector3(0, 1.4f, 0);
     public bool allowsRotateVertically = true;
 
@@ -383,9 +384,9 @@ public class CameraController : MonoBehaviour
 
     void OnStartScale(InputAction.CallbackContext context)
     {
-        // Records the pinch baseline as the current negative z, not the positive initialDistance
-        // used by Reset, so OnScale works from where the camera is now.
-        initialDistance = cameraDistance.transform.localPosition.z;
+        // Records the pinch baseline as the current negative z in its own field, leaving Reset's
+        // positive initialDistance as it is, so OnScale works from where the camera is now.
+        initialScaleZ = cameraDistance.transform.localPosition.z;
         isScaling = true;
     }
 
@@ -414,7 +415,7 @@ public class CameraController : MonoBehaviour
         var d = cameraDistance.transform.localPosition;
         // Distance is stored as a negative local z, so dividing by a pinch factor above 1 moves it
         // toward zero and zooms in; e.g. -8 / 2 = -4. The clamp keeps it between -30 and -1.5.
-        d.z = Mathf.Clamp(initialDistance / input, -maxDistance, -minDistance);
+        d.z = Mathf.Clamp(initialScaleZ / input, -maxDistance, -minDistance);
         cameraDistance.transform.localPosition = d;
     }
 
