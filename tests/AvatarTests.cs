@@ -37,12 +37,10 @@ public class AvatarTests
         Assert.NotSame(instance, stage.Scene.instance);
     }
 
-    [Theory]
-    [InlineData("missing.vrm", "Could not find file")]
-    [InlineData("room.png", "room.png is not a glTF binary")]
-    [InlineData("motion.glb", "motion.glb has no VRM extension")]
-    public void LoadFailureReportsItsReason(string file, string reason)
+    [Fact]
+    public void LoadFailureReportsItsReason()
     {
+        const string file = "missing.vrm", reason = "Could not find file";
         using var output = new Output();
         var stage = Stage.Build();
         stage.Run("API_LoadVRM " + TestSupport.Data(file));

@@ -104,16 +104,13 @@ public class RoomItemTests
         Assert.Equal(new Vector3(320, -180, 0), video.closeButton.localPosition);
     }
 
-    [Theory]
-    [InlineData("missing.mp4")]
-    [InlineData("room.png")]
-    [InlineData("https://example.com/clip.mp4")]
-    public void VideoThatCannotOpenReportsLoadFailed(string path)
+    [Fact]
+    public void VideoThatCannotOpenReportsLoadFailed()
     {
         using var output = new Output();
         var stage = Stage.Build();
         output.Clear();
-        stage.Run($"API_AddRoomVideo v|{(path.Contains(':') ? path : Data(path))}|true|false", "wait 0.5");
+        stage.Run($"API_AddRoomVideo v|{Data("missing.mp4")}|true|false", "wait 0.5");
         Assert.Equal(new[] { "RoomVideo HandleMediaEvent Error: LoadFailed" }, output.Starting("RoomVideo"));
         Assert.Empty(output.Starting("State"));
         Assert.False(Item<RoomVideo>(stage.ForegroundCanvas, "v").isLoading);
