@@ -1,5 +1,5 @@
 // Stand-in for Unity's image decoding (UnityEngine.ImageConversion.LoadImage): PNG and JPEG bytes are
-// decoded through the StbImageSharp package; the texture takes the picture's size and RGBA pixels.
+// decoded through the StbImageSharp package; the texture takes the picture's size.
 using System;
 using StbImageSharp;
 
@@ -24,7 +24,6 @@ namespace UnityEngine
             }
             tex.width = picture.Width;
             tex.height = picture.Height;
-            tex.pixels = picture.Data;
             return true;
         }
     }

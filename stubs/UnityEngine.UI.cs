@@ -12,7 +12,6 @@ namespace UnityEngine.Events
     {
         [SerializeField] List<UnityAction> m_Calls = new List<UnityAction>();
         public void AddListener(UnityAction call) => m_Calls.Add(call);
-        public void RemoveListener(UnityAction call) => m_Calls.Remove(call);
         public void Invoke()
         {
             foreach (var call in m_Calls.ToArray()) call();

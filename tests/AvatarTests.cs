@@ -23,7 +23,7 @@ public class AvatarTests
         Assert.True(eye.position.z > 0.07f);
         var body = instance.GetComponentInChildren<Renderer>();
         Assert.True(body.enabled);
-        Assert.Equal(1.6f, body.bounds.size.y, 3);
+        Assert.Equal(1.6f, body.bounds.max.y - body.bounds.min.y, 3);
 
         output.Clear();
         stage.Run("API_LoadVRM " + Placeholder);

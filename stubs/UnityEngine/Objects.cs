@@ -38,7 +38,6 @@ namespace UnityEngine
         readonly int m_Id = ++s_NextId;
 
         public virtual string name { get => m_Name; set => m_Name = value; }
-        public int GetInstanceID() => m_Id;
 
         static bool IsNull(Object o) => ReferenceEquals(o, null) || o.m_Destroyed;
         public static bool operator ==(Object a, Object b) => IsNull(a) ? IsNull(b) : !IsNull(b) && ReferenceEquals(a, b);
@@ -53,11 +52,6 @@ namespace UnityEngine
             if (!IsNull(obj)) FrameLoop.QueueDestroy(obj);
         }
 
-        public static void DestroyImmediate(Object obj)
-        {
-            if (!IsNull(obj)) FrameLoop.DestroyNow(obj);
-        }
-
         public static T Instantiate<T>(T original) where T : Object => (T)Instantiate((Object)original);
 
         public static Object Instantiate(Object original)
@@ -70,8 +64,7 @@ namespace UnityEngine
                     Cloner.CloneHierarchy(c.gameObject, out var map);
                     return (Object)map[c];
                 default:
-                    var copy = (Object)original.MemberwiseClone();
-                    return copy;
+                    return (Object)original.MemberwiseClone();
             }
         }
 
@@ -229,13 +222,6 @@ namespace UnityEngine
             FrameLoop.Step(co);
             if (!co.done) FrameLoop.coroutines.Add(co);
             return co;
-        }
-
-        public void StopCoroutine(Coroutine co) { if (co != null) co.done = true; }
-
-        public void StopAllCoroutines()
-        {
-            foreach (var co in FrameLoop.coroutines) if (co.owner == this) co.done = true;
         }
     }
 

@@ -49,11 +49,8 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine(message);
         public static void LogError(object message) => Console.WriteLine(message);
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
         public static void LogWarningFormat(string format, params object[] args) => Log(string.Format(format, args));
-        public static void LogErrorFormat(string format, params object[] args) => Log(string.Format(format, args));
         public static void LogException(Exception e) => Console.WriteLine($"{e.GetType().Name}: {e.Message}");
     }
 
@@ -61,7 +58,6 @@ namespace UnityEngine
     {
         public float fieldOfView = 60f;
         public float nearClipPlane = 0.3f;
-        public float farClipPlane = 1000f;
         public Color backgroundColor = new Color(0.19f, 0.3f, 0.47f, 0f);
 
         /// <summary>The first enabled camera tagged MainCamera.</summary>
@@ -126,8 +122,6 @@ namespace UnityEngine
 
     public partial class Texture2D : Texture
     {
-        /// <summary>Decoded RGBA pixels, once a picture is loaded.</summary>
-        internal byte[] pixels;
         public Texture2D(int width, int height) { this.width = width; this.height = height; }
     }
 
@@ -154,8 +148,6 @@ namespace UnityEngine
     public partial class CanvasGroup : Behaviour
     {
         public float alpha = 1f;
-        public bool interactable = true;
-        public bool blocksRaycasts = true;
     }
 
     public partial class Canvas : Behaviour { }
