@@ -125,6 +125,12 @@ public class BackgroundImage: MonoBehaviour
         {
             return;
         }
+        // The earlier picture's sprite and texture are not released with it, so they are destroyed here.
+        if (image.sprite != null)
+        {
+            Destroy(image.sprite.texture);
+            Destroy(image.sprite);
+        }
         image.sprite = sprite;
         int winWidth = sprite.texture.width;
         int winHeight = sprite.texture.height;
@@ -167,6 +173,7 @@ public class BackgroundImage: MonoBehaviour
         {
             return texture;
         }
+        Destroy(texture);
         return null;
     }
 }

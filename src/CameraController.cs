@@ -98,6 +98,17 @@ public class CameraController : MonoBehaviour
         scene.SetMode(EditMode.Camera);
     }
 
+    void OnDestroy()
+    {
+        // The action maps outlive this component, so their callbacks are removed and they stop.
+        UnregisterCameraControl();
+        UnregisterRoomItemControl();
+        UnregisterBackgroundControl();
+        control.Camera.Disable();
+        control.RoomItem.Disable();
+        control.Background.Disable();
+    }
+
     void Update()
     {
         if(!followsFace || targetNode == null){
@@ -227,14 +238,15 @@ public class CameraController : MonoBehaviour
 
         var renderers = node.GetComponentsInChildren<Renderer>();
 
-        // Bounds start at zero rather than at the first renderer, so the box always includes the
-        // world origin; with no renderers it collapses to the origin.
-        var minX = 0f;
-        var minY = 0f;
-        var minZ = 0f;
-        var maxX = 0f;
-        var maxY = 0f;
-        var maxZ = 0f;
+        // Bounds start at the first renderer's, so the box holds only the renderers; with no
+        // renderers it collapses to the origin.
+        var first = renderers.Length > 0 ? renderers[0].bounds : new Bounds();
+        var minX = first.min.x;
+        var minY = first.min.y;
+        var minZ = first.min.z;
+        var maxX = first.max.x;
+        var maxY = first.max.y;
+        var maxZ = first.max.z;
 
         foreach (var r in renderers)
         {

@@ -118,6 +118,7 @@ public class OverlayImage: MonoBehaviour
         {
             return texture;
         }
+        Destroy(texture);
         return null;
     }
 

@@ -21,6 +21,11 @@ public class RoomImage : RoomItem {
             return;
         }
 
+        // The earlier picture's sprite and texture are not released with it, so they are destroyed here.
+        if (image.sprite != null) {
+            Destroy(image.sprite.texture);
+            Destroy(image.sprite);
+        }
         image.sprite = sprite;
         int width = sprite.texture.width;
         int height = sprite.texture.height;
@@ -70,6 +75,7 @@ public class RoomImage : RoomItem {
         if (tex2d.LoadImage(bytes)) {
             return tex2d;
         }
+        Destroy(tex2d);
         return null;
     }
 }

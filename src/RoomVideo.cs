@@ -17,6 +17,7 @@ public class RoomVideo : RoomItem {
     float timeCheckSpan = 0.5f;
     bool isPlaying = false;
     double duration = 0;
+    Coroutine timeCoroutine;
 
     void Start() {
         // Starts at 1x1; OnResolutionChanged resizes it to the video's size.
@@ -28,6 +29,13 @@ public class RoomVideo : RoomItem {
         videoImage.material.mainTexture = renderTexture;
 
         videoPlayer.Events.AddListener(HandleMediaEvent);
+    }
+
+    void OnDestroy() {
+        // The render texture is not released with the GameObject, so it is destroyed here.
+        if (renderTexture != null) {
+            Destroy(renderTexture);
+        }
     }
 
     void HandleMediaEvent(MediaPlayer mp, MediaPlayerEvent.EventType eventType, ErrorCode code) {
@@ -76,13 +84,16 @@ public class RoomVideo : RoomItem {
         videoPlayer.Play();
         if (!isPlaying) {
             isPlaying = true;
-            // The coroutine stops on its own once Pause clears isPlaying.
-            StartCoroutine(SendCurrentTimeCoroutine());
+            // Pause stops the coroutine, so a quick Pause and Play leave only one running.
+            timeCoroutine = StartCoroutine(SendCurrentTimeCoroutine());
         }
     }
     public void Pause() {
         videoPlayer.Pause();
         isPlaying = false;
+        if (timeCoroutine != null) {
+            StopCoroutine(timeCoroutine);
+        }
     }
     public void Seek(double time) {
         videoPlayer.Control.Seek(time);
@@ -110,6 +121,9 @@ public class RoomVideo : RoomItem {
     private void OnResolutionChanged() {
         int width = videoPlayer.Info.GetVideoWidth();
         int height = videoPlayer.Info.GetVideoHeight();
+        // A created render texture keeps its size, so it is released first; it is made again at
+        // the new size when next drawn into.
+        renderTexture.Release();
         renderTexture.width = width;
         renderTexture.height = height;
         RectTransform rect = videoPlayer.GetComponent<RectTransform>();

@@ -594,24 +594,29 @@ public class Scene : MonoBehaviour {
         try {
             newInstance = await VrmUtility.LoadAsync(path, new RuntimeOnlyAwaitCaller(0.001f));
         } catch (System.Exception ex) {
+            // A failed load forgets its path, so asking again loads again; a newer load's path stays.
+            if (modelPath == path) modelPath = "";
             NativeAPI.unityDidLoadModel(path, "Failed to load model: " + ex.Message);
             HideLoadingIndicator();
             return;
         }
         if (newInstance == null) {
+            if (modelPath == path) modelPath = "";
             NativeAPI.unityDidLoadModel(path, "Failed to load model");
             HideLoadingIndicator();
             return;
         }
         // Another load or a removal started while this one was awaiting, so the finished instance
-        // is destroyed rather than shown.
+        // is destroyed rather than shown. The indicator is hidden unless a newer load still shows it.
         if (modelPath != path) {
             Destroy(newInstance.gameObject);
             NativeAPI.unityDidLoadModel(path, "Canceled");
+            if (String.IsNullOrEmpty(modelPath)) HideLoadingIndicator();
             return;
         }
         Animator animator = newInstance.GetComponent<Animator>();
         if (animator == null) {
+            modelPath = "";
             NativeAPI.unityDidLoadModel(path, "Failed to load model: Cannot find Animator");
             HideLoadingIndicator();
             return;
@@ -708,15 +713,23 @@ public class Scene : MonoBehaviour {
             NativeAPI.unityDidLoadMotion(path, "Model is not loaded");
             return;
         }
-        GltfData data = new AutoGltfFileParser(path).Parse();
-        if (motionPath != path) {
-            NativeAPI.unityDidLoadMotion(path, "Canceled");
+        AnimationClip clip;
+        try {
+            GltfData data = new AutoGltfFileParser(path).Parse();
+            if (motionPath != path) {
+                NativeAPI.unityDidLoadMotion(path, "Canceled");
+                return;
+            }
+            // Only the first animation in the file is used. A file with no animations throws here.
+            var state = data.GLTF.animations[0];
+            Axes axis = Axes.Z;
+            clip = MotionImporter.ConvertAnimationClip(data, state, AxisesExtensions.Create(axis), instance);
+        } catch (Exception ex) {
+            // A motion that fails to load is forgotten, so asking again loads it again.
+            motionPath = "";
+            NativeAPI.unityDidLoadMotion(path, "Failed to load motion: " + ex.Message);
             return;
         }
-        // Only the first animation in the file is used. A file with no animations throws here.
-        var state = data.GLTF.animations[0];
-        Axes axis = Axes.Z;
-        AnimationClip clip = MotionImporter.ConvertAnimationClip(data, state, AxisesExtensions.Create(axis), instance);
         // Load motion
         var anim = instance.Root.GetComponent<Animation>();
         if (anim == null) {

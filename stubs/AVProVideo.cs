@@ -51,7 +51,8 @@ namespace RenderHeads.Media.AVProVideo
         [SerializeField] float m_Volume = 1f;
         MediaPlayerEvent events;
         readonly List<(MediaPlayerEvent.EventType, ErrorCode)> pending = new List<(MediaPlayerEvent.EventType, ErrorCode)>();
-        bool ready, playing, autoPlay;
+        internal bool ready;
+        bool playing, autoPlay;
         double duration, time;
         int videoWidth, videoHeight;
 
@@ -193,9 +194,15 @@ namespace RenderHeads.Media.AVProVideo
         }
     }
 
-    /// <summary>Where the player's frames would be resolved to; nothing is drawn into it.</summary>
+    /// <summary>Where the player's frames would be resolved to; nothing is drawn into it, but once the
+    /// player is ready each frame's resolve makes the texture on the GPU.</summary>
     public partial class ResolveToRenderTexture : MonoBehaviour
     {
         public RenderTexture ExternalTexture { get; set; }
+
+        void Update()
+        {
+            if (ExternalTexture != null && GetComponent<MediaPlayer>().ready) ExternalTexture.Create();
+        }
     }
 }

@@ -1,4 +1,5 @@
 using System.Collections;
+using System.Linq;
 using System.Reflection;
 using UnityEngine;
 using Xunit;
@@ -43,10 +44,24 @@ public class AvatarTests
         const string file = "missing.vrm", reason = "Could not find file";
         using var output = new Output();
         var stage = Stage.Build();
-        stage.Run("API_LoadVRM " + TestSupport.Data(file));
-        var line = Assert.Single(output.Starting($"unityDidLoadModel: {TestSupport.Data(file)}, "));
-        Assert.StartsWith($"unityDidLoadModel: {TestSupport.Data(file)}, Failed to load model: ", line);
-        Assert.Contains(reason, line);
+        // Asked again, it is tried again.
+        stage.Run("API_LoadVRM " + TestSupport.Data(file), "API_LoadVRM " + TestSupport.Data(file));
+        var lines = output.Starting($"unityDidLoadModel: {TestSupport.Data(file)}, ").ToArray();
+        Assert.Equal(2, lines.Length);
+        Assert.All(lines, line => Assert.StartsWith($"unityDidLoadModel: {TestSupport.Data(file)}, Failed to load model: ", line));
+        Assert.Contains(reason, lines[0]);
+        Assert.True(stage.Scene.instance == null);
+    }
+
+    [Fact]
+    public void RemovalDuringALoadCancelsItAndHidesTheIndicator()
+    {
+        using var output = new Output();
+        var stage = Stage.Build();
+        Assert.True(stage.LoadingIndicator.activeSelf);
+        stage.Run("API_RemoveModel", "wait 0.2");
+        Assert.Contains($"unityDidLoadModel: {Placeholder}, Canceled", output.Lines);
+        Assert.False(stage.LoadingIndicator.activeSelf);
         Assert.True(stage.Scene.instance == null);
     }
 

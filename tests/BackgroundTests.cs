@@ -41,8 +41,11 @@ public class BackgroundTests
         stage.Run("API_SetBackgroundColor 1|0");
         Assert.Equal(new Color(1, 0.5f, 0, 1), stage.MainCamera.backgroundColor);
 
+        var old = stage.Background.image.sprite;
+        var oldTexture = old.texture;
         stage.Run("API_LoadBackground " + TestSupport.Data("room.png"));
         Assert.True(stage.Background.gameObject.activeSelf);
+        Assert.True(old == null && oldTexture == null);
         Assert.Equal(500, stage.Background.image.sprite.texture.height);
     }
 

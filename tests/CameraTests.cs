@@ -19,6 +19,13 @@ public class CameraTests
         var stage = Loaded();
         stage.Run("API_SetCameraFocus fullbody|false");
         float full = Distance(stage);
+        // A model standing away from the origin is framed the same, around itself.
+        float offsetY = stage.CameraOffset.transform.localPosition.y;
+        stage.Scene.instance.transform.position = new Vector3(0, 5, 0);
+        stage.Run("API_SetCameraFocus fullbody|false");
+        Assert.Equal(full, Distance(stage), 3);
+        Assert.Equal(offsetY + 5, stage.CameraOffset.transform.localPosition.y, 3);
+        stage.Scene.instance.transform.position = Vector3.zero;
         stage.Run("API_SetCameraFocus face|false");
         float face = Distance(stage);
         Assert.True(full < face && face < 0, $"{full} {face}");

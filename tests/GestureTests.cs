@@ -23,6 +23,11 @@ public class GestureTests
         var euler = stage.CameraRotation.transform.localEulerAngles;
         Assert.Equal(20f, euler.x, 3);
         Assert.Equal(240f, euler.y, 3);
+
+        // A destroyed controller leaves the gestures.
+        Object.Destroy(stage.CameraController);
+        stage.Run("touch 0 500 900", "touch 0 560 880", "release 0");
+        Assert.Equal(euler, stage.CameraRotation.transform.localEulerAngles);
     }
 
     [Fact]

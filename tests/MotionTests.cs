@@ -1,3 +1,4 @@
+using System.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -66,6 +67,19 @@ public class MotionTests
         var before = arm.localRotation;
         stage.Frames(5);
         Assert.False(arm.localRotation == before);
+    }
+
+    [Fact]
+    public void MotionThatFailsIsReportedAndTriedAgainWithoutStoppingTheModel()
+    {
+        using var output = new Output();
+        var stage = Stage.Build();
+        var missing = TestSupport.Data("missing.glb");
+        var model = Application.dataPath + "/Models/AvatarSample_A.vrm";
+        stage.Run("API_RemoveModel", "API_SetMotion " + missing, "API_SetModel " + model, "wait 0.2");
+        Assert.Contains($"unityDidLoadModel: {model}, ", output.Lines);
+        stage.Run("API_SetMotion " + missing);
+        Assert.Equal(2, output.Starting($"unityDidLoadMotion: {missing}, Failed to load motion: ").Count());
     }
 
     [Fact]

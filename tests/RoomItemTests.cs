@@ -84,6 +84,10 @@ public class RoomItemTests
         Assert.Equal(2, video.GetCurrentTime());
         stage.Run("API_SetRoomVideoVolume v|0.25");
         Assert.Equal(0.25f, video.GetVolume());
+
+        // Its render texture goes with it.
+        stage.Run("API_RemoveRoomItem v");
+        Assert.True(texture == null);
     }
 
     [Fact]
@@ -99,7 +103,9 @@ public class RoomItemTests
         stage.Run("API_SetRoomVideoRotate v|45");
         Assert.Equal(90, video.GetRotate());
 
+        var texture = video.videoPlayer.GetComponent<ResolveToRenderTexture>().ExternalTexture;
         stage.Run($"API_SetRoomVideoURL v|{Data("short.mp4")}", "wait 0.1");
+        Assert.Equal((640, 360), (texture.width, texture.height));
         Assert.Equal(1, video.transformNode.localScale.x);
         Assert.Equal(new Vector3(320, -180, 0), video.closeButton.localPosition);
     }

@@ -223,6 +223,8 @@ namespace UnityEngine
             if (!co.done) FrameLoop.coroutines.Add(co);
             return co;
         }
+
+        public void StopCoroutine(Coroutine routine) => routine.done = true;
     }
 
     /// <summary>Instantiate's deep copy: copies serialized state, remapping references into the copy.</summary>

@@ -127,7 +127,24 @@ namespace UnityEngine
 
     public partial class RenderTexture : Texture
     {
-        public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; }
+        int w, h;
+        bool created;
+        public RenderTexture(int width, int height, int depth) { w = width; h = height; }
+
+        /// <summary>As in Unity, a texture made on the GPU keeps its size: a new one is refused with an error.</summary>
+        public override int width { get => w; set => w = Resize(w, value); }
+        public override int height { get => h; set => h = Resize(h, value); }
+
+        int Resize(int size, int value)
+        {
+            if (!created || size == value) return value;
+            Debug.LogError("Setting size of already created render texture is not supported!");
+            return size;
+        }
+
+        /// <summary>Stand-in's own: marks the texture made on the GPU, as a first draw into it does.</summary>
+        internal void Create() => created = true;
+        public void Release() => created = false;
     }
 
     public partial class Sprite : Object
