@@ -59,6 +59,8 @@ public class OverlayImage: MonoBehaviour
         {
             return;
         }
+        // A picture set again by AddOverlay replaces the earlier one, whose sprite is destroyed here.
+        DestroySprite(image.sprite);
         image.sprite = sprite;
         int winWidth = sprite.texture.width;
         int winHeight = sprite.texture.height;

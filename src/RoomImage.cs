@@ -55,6 +55,15 @@ public class RoomImage : RoomItem {
         isLoading = false;;
     }
 
+    void OnDestroy() {
+        // Sprites and textures made by Sprite.Create and LoadImage are not released with the
+        // GameObject, so they are destroyed here.
+        if (image.sprite != null) {
+            Destroy(image.sprite.texture);
+            Destroy(image.sprite);
+        }
+    }
+
     // 画像を取得
     Sprite LoadSprite(string path) {
         var tex2d = LoadTexture(path);

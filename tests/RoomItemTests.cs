@@ -42,10 +42,11 @@ public class RoomItemTests
         Assert.Same(stage.ForegroundCanvas.transform, b.transform.parent);
 
         output.Clear();
+        var picture = a.image.sprite.texture;
         a.closeButton.GetComponent<Button>().onClick.Invoke();
         stage.Run("API_RemoveRoomItem b", "API_RemoveRoomItem b");
         Assert.Equal(new[] { "unityDidRemoveRoomItem: a", "unityDidRemoveRoomItem: b" }, output.Starting("unityDid"));
-        Assert.True(a == null && b == null);
+        Assert.True(a == null && b == null && picture == null);
         Assert.Equal(0, stage.ForegroundCanvas.transform.childCount + stage.BackgroundCanvas.transform.childCount);
     }
 
@@ -138,6 +139,9 @@ public class RoomItemTests
         stage.Run("API_UpdateOverlay o");
         Assert.Equal(new Vector2(2000, 500), overlay.image.rectTransform.sizeDelta);
         Assert.Equal(0.54f, overlay.transform.localScale.x, 4);
+        Assert.True(old == null);
+        old = overlay.image.sprite;
+        stage.Run($"API_AddOverlay o|{file}");
         Assert.True(old == null);
         File.Delete(file);
         old = overlay.image.sprite;
