@@ -59,7 +59,8 @@ public class OverlayImage: MonoBehaviour
         {
             return;
         }
-        // A picture set again by AddOverlay replaces the earlier one, whose sprite is destroyed here.
+        // A picture set again (AddOverlay on the same id, UpdateImage) replaces the earlier one,
+        // whose sprite and texture are destroyed here.
         DestroySprite(image.sprite);
         image.sprite = sprite;
         int winWidth = sprite.texture.width;
@@ -80,14 +81,8 @@ public class OverlayImage: MonoBehaviour
 
     public void UpdateImage()
     {
-        Sprite oldImage = image.sprite;
+        // SetImage destroys the old sprite only when it replaces it; when loading fails it keeps it.
         SetImage(this.imageUrl);
-        // When loading fails SetImage keeps the old sprite, so only a replaced sprite is
-        // destroyed.
-        if (oldImage != image.sprite)
-        {
-            DestroySprite(oldImage);
-        }
     }
 
     public void Fade(Action<bool> fadeCallback)
