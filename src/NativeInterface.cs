@@ -110,15 +110,15 @@ public class NativeInterface : MonoBehaviour {
         var p = param.Split('|');
         if (p.Length < 2) return;
         var modeString = p[0];
-        // Only the exact lowercase "true" turns smoothing on; anything else means off.
-        var enableSmoothing = p[1] == "true";
+        // Only the exact lowercase "true" turns following the face on; anything else means off.
+        var followsFace = p[1] == "true";
         FocusMode mode = FocusMode.Fullbody;
         // Every mode string other than "face", including an empty one, falls back to full body.
         if (modeString == "face")
             mode = FocusMode.Face;
         else
             mode = FocusMode.Fullbody;
-        scene.SetCameraFocus(mode, enableSmoothing);
+        scene.SetCameraFocus(mode, followsFace);
     }
 
     public void API_ResetCamera() {
@@ -134,15 +134,15 @@ public class NativeInterface : MonoBehaviour {
     }
 
     public void API_AddRoomImage(string param) {
-        // Expects "itemId|path|show|hasCloseButton", where the flags are true only for exactly
+        // Expects "itemId|path|foreground|hasCloseButton", where the flags are true only for exactly
         // "true". Because '|' is the separator, a path containing it is cut short.
         var p = param.Split('|');
         if (p.Length < 4) return;
         var itemId = p[0];
         var imageUrl = p[1];
-        var show = p[2].Equals("true");
+        var foreground = p[2].Equals("true");
         var hasCloseButton = p[3].Equals("true");
-        scene.AddRoomImage(itemId, imageUrl, show, hasCloseButton);
+        scene.AddRoomImage(itemId, imageUrl, foreground, hasCloseButton);
     }
 
     public void API_AddRoomVideo(string param) {
@@ -150,9 +150,9 @@ public class NativeInterface : MonoBehaviour {
         if (p.Length < 4) return;
         var itemId = p[0];
         var videoUrl = p[1];
-        var show = p[2].Equals("true");
+        var foreground = p[2].Equals("true");
         var hasCloseButton = p[3].Equals("true");
-        scene.AddRoomVideo(itemId, videoUrl, show, hasCloseButton);
+        scene.AddRoomVideo(itemId, videoUrl, foreground, hasCloseButton);
     }
     public void API_SetRoomVideoURL(string param) {
         // Expects "itemId|url".
