@@ -60,7 +60,7 @@ public class Scene : MonoBehaviour {
         blendShapeWeights = VRMARKitShapeWeight.vrmARKitShapeMappings;
         // No model is loaded yet, so this only records face focus for LoadVRM to apply.
         SetCameraFocus(FocusMode.Face, false);
-        string vrmPath = Application.dataPath + $"/Models/AvatarSample_A.vrm";
+        string vrmPath = Application.dataPath + "/Models/AvatarSample_A.vrm";
         LoadVRM(vrmPath);
     }
 
@@ -265,7 +265,6 @@ public class Scene : MonoBehaviour {
             cameraController.targetNode = null;
         }
         if (focusMode == FocusMode.Face) {
-            var animator = instance.GetComponent<Animator>();
             cameraRoot.transform.localPosition = new Vector3(0, headY, 0);
             cameraController.SetFocus(instance.gameObject, 0.0f, 2.0f, Vector3.zero, Vector3.zero, 0, followsFace);
         } else if (focusMode == FocusMode.Fullbody) {
@@ -548,9 +547,9 @@ public class Scene : MonoBehaviour {
         if (instance == null) {
             return;
         }
-        var vrmData = instance.gameObject.GetComponent<VRMAdjustor>();
-        if (vrmData != null) {
-            vrmData.SetDefaultPose();
+        var adjustor = instance.gameObject.GetComponent<VRMAdjustor>();
+        if (adjustor != null) {
+            adjustor.SetDefaultPose();
         }
     }
 
@@ -621,7 +620,7 @@ public class Scene : MonoBehaviour {
             HideLoadingIndicator();
             return;
         }
-        VRMAdjustor vrmData = newInstance.gameObject.AddComponent<VRMAdjustor>();
+        VRMAdjustor adjustor = newInstance.gameObject.AddComponent<VRMAdjustor>();
         var yRot = Quaternion.AngleAxis(180f, new Vector3(0f, 1f, 0f));
 
         // Records each mapped humanoid bone's rest rotations for the motion importer. Bones the
@@ -634,17 +633,17 @@ public class Scene : MonoBehaviour {
             string boneName = entry.Key;
             var rot = MotionImporter.usdzBoneOrientation[boneName];
             var worldRot = MotionImporter.usdzBoneWorldOrientation[boneName];
-            vrmData.usdzInitialOrientation[boneName] = Quaternion.Inverse(rot);
-            vrmData.initialOrientation[boneName] = bone.localRotation;
+            adjustor.usdzInitialOrientation[boneName] = Quaternion.Inverse(rot);
+            adjustor.initialOrientation[boneName] = bone.localRotation;
             // yRot turns 180 degrees about Y. The stored difference maps the importer's world
             // orientation for this bone onto the model's current world rotation.
-            vrmData.orientationDiff[boneName] = yRot * bone.rotation * Quaternion.Inverse(worldRot);
+            adjustor.orientationDiff[boneName] = yRot * bone.rotation * Quaternion.Inverse(worldRot);
             // Keyed by the model's own transform name, so a bone can be found by its scene name as
             // well as by its mapped name.
-            vrmData.boneNameMap[bone.name] = boneName;
+            adjustor.boneNameMap[bone.name] = boneName;
         }
         var rootBone = animator.GetBoneTransform(HumanBodyBones.Hips);
-        vrmData.initialRootPosition = rootBone.localPosition;
+        adjustor.initialRootPosition = rootBone.localPosition;
 
         head = animator.GetBoneTransform(HumanBodyBones.Head);
         neck = animator.GetBoneTransform(HumanBodyBones.Neck);
@@ -665,9 +664,9 @@ public class Scene : MonoBehaviour {
         // loaded. motionPath is cleared first because LoadMotion returns early when the path
         // equals motionPath.
         if (!String.IsNullOrEmpty(motionPath)) {
-            var path2 = motionPath;
+            var pendingMotionPath = motionPath;
             motionPath = "";
-            LoadMotion(path2);
+            LoadMotion(pendingMotionPath);
         } else {
             RemoveMotion();
         }
@@ -721,9 +720,8 @@ public class Scene : MonoBehaviour {
                 return;
             }
             // Only the first animation in the file is used. A file with no animations throws here.
-            var state = data.GLTF.animations[0];
-            Axes axis = Axes.Z;
-            clip = MotionImporter.ConvertAnimationClip(data, state, AxisesExtensions.Create(axis), instance);
+            var animation = data.GLTF.animations[0];
+            clip = MotionImporter.ConvertAnimationClip(data, animation, AxisesExtensions.Create(Axes.Z), instance);
         } catch (Exception ex) {
             // A motion that fails to load is forgotten, so asking again loads it again.
             motionPath = "";
