@@ -232,7 +232,6 @@ public class CameraController : MonoBehaviour
     {
         this.followsFace = followsFace;
 
-        float scale =  node.transform.lossyScale.x;
         float w = Screen.width;
         float h = Screen.height;
 
@@ -568,11 +567,11 @@ public class CameraController : MonoBehaviour
         }
 
         Transform n = selectedRoomItem.transformNode;
-        var euler = n.localScale;
+        var scale = n.localScale;
 
-        euler.x = initialItemScale.x * input;
-        euler.y = initialItemScale.y * input;
-        n.localScale = euler;
+        scale.x = initialItemScale.x * input;
+        scale.y = initialItemScale.y * input;
+        n.localScale = scale;
 
         selectedRoomItem.UpdateCloseButton();
     }
@@ -749,7 +748,7 @@ public class CameraController : MonoBehaviour
             {
                 return Vector2.zero;
             }
-            return touchPositions / (float)touchCount;
+            return touchPositions / touchCount;
         }
 
         return Vector2.zero;
