@@ -61,18 +61,18 @@ public class BackgroundImage: MonoBehaviour
             return;
         }
         Vector2 p = positioner.localPosition;
-        float sclX = scaler.localScale.x;
-        // sclY holds the zoom set by SetScale, always at least 1; sclX is the fill factor from
-        // ScaleToFill.
-        float sclY = transformNode.localScale.x;
+        float fillScale = scaler.localScale.x;
+        // zoomScale holds the zoom set by SetScale, always at least 1; fillScale is the fill factor
+        // from ScaleToFill.
+        float zoomScale = transformNode.localScale.x;
         float screenWidth = Screen.width;
         float screenHeight = Screen.height;
-        float textureWidth = image.sprite.texture.width * sclY * sclX;
-        float textureHeight = image.sprite.texture.height * sclY * sclX;
+        float textureWidth = image.sprite.texture.width * zoomScale * fillScale;
+        float textureHeight = image.sprite.texture.height * zoomScale * fillScale;
         // Half of the screen overflow in screen pixels, divided by the scaler factor to turn it
         // into positioner local units.
-        float x = (screenWidth - textureWidth) * 0.5f / sclX;
-        float y = (screenHeight - textureHeight) * 0.5f / sclX;
+        float x = (screenWidth - textureWidth) * 0.5f / fillScale;
+        float y = (screenHeight - textureHeight) * 0.5f / fillScale;
         // Clamp to [x, -x]: when the picture is wider than the screen x is negative, so the edges
         // can never pull inside the screen. Example: screen 1000, picture 1200 gives x = -100,
         // range -100..100.
@@ -83,15 +83,15 @@ public class BackgroundImage: MonoBehaviour
 
     public void OnBeginMove(Vector2 eventPos)
     {
-        Vector3 pos1 = GetLocalPosition(eventPos, positioner);
-        Vector3 pos2 = positioner.localPosition;
-        Vector3 delta = pos2 - pos1;
-        Vector3 pos3 = adjustor2.position;
+        Vector3 localPos = GetLocalPosition(eventPos, positioner);
+        Vector3 positionerPos = positioner.localPosition;
+        Vector3 delta = positionerPos - localPos;
+        Vector3 worldAdjustPos = adjustor2.position;
         // Shifts the pivot chain so adjustor1 sits under the pointer, then restores adjustor2's
         // world position, so the picture does not jump when the drag starts.
         adjustor1.localPosition = -delta;
-        adjustor2.position = pos3;
-        startPos = pos1;
+        adjustor2.position = worldAdjustPos;
+        startPos = localPos;
     }
 
     public void OnMove(Vector2 eventPos)
@@ -106,15 +106,15 @@ public class BackgroundImage: MonoBehaviour
     {
         // Read the world position before the adjustors and transformNode are zeroed, because
         // zeroing moves adjustor2.
-        Vector3 pos1 = adjustor2.position;
+        Vector3 pos = adjustor2.position;
         adjustor1.localPosition = Vector3.zero;
         adjustor2.localPosition = Vector3.zero;
         transformNode.localPosition = Vector3.zero;
-        positioner.position = pos1;
+        positioner.position = pos;
         AdjustPosition();
-        Vector3 pos2 = positioner.localPosition;
+        Vector3 clampedPos = positioner.localPosition;
         // The host gets the clamped local position as "x|y", formatted with the current culture.
-        NativeAPI.unityDidChangeBackgroundPosition(pos2.x.ToString() + "|" + pos2.y.ToString());
+        NativeAPI.unityDidChangeBackgroundPosition(clampedPos.x.ToString() + "|" + clampedPos.y.ToString());
     }
 
     public void SetImage(string imageUrl)
@@ -132,11 +132,11 @@ public class BackgroundImage: MonoBehaviour
             Destroy(image.sprite);
         }
         image.sprite = sprite;
-        int winWidth = sprite.texture.width;
-        int winHeight = sprite.texture.height;
+        int width = sprite.texture.width;
+        int height = sprite.texture.height;
         RectTransform rt = image.GetComponent<RectTransform>();
-        rt.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, winWidth);
-        rt.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, winHeight);
+        rt.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, width);
+        rt.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, height);
         this.transform.localPosition = Vector3.zero;
         this.transform.localScale = Vector3.one;
         this.transform.localRotation = Quaternion.AngleAxis(0, new Vector3(0, 0, 1));

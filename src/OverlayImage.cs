@@ -63,17 +63,17 @@ public class OverlayImage: MonoBehaviour
         // whose sprite and texture are destroyed here.
         DestroySprite(image.sprite);
         image.sprite = sprite;
-        int winWidth = sprite.texture.width;
-        int winHeight = sprite.texture.height;
+        int width = sprite.texture.width;
+        int height = sprite.texture.height;
         RectTransform rt = image.GetComponent<RectTransform>();
-        rt.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, winWidth);
-        rt.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, winHeight);
-        RectTransform rtp = transform.parent.GetComponent<RectTransform>();
-        float winWidth2 = rtp.rect.width;
-        float winHeight2 = rtp.rect.height;
+        rt.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, width);
+        rt.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, height);
+        RectTransform parentRect = transform.parent.GetComponent<RectTransform>();
+        float parentWidth = parentRect.rect.width;
+        float parentHeight = parentRect.rect.height;
         // The smaller ratio fits the whole picture inside the parent. Example: parent 800x600,
         // picture 1600x900 gives min(0.5, 0.667) = 0.5.
-        float scale = Mathf.Min(winWidth2 / winWidth, winHeight2 / winHeight);
+        float scale = Mathf.Min(parentWidth / width, parentHeight / height);
         this.transform.localPosition = Vector3.zero;
         this.transform.localScale = new Vector3(scale, scale, 1);
         this.transform.localRotation = Quaternion.AngleAxis(0, new Vector3(0, 0, 1));

@@ -52,7 +52,7 @@ public class RoomImage : RoomItem {
         // transformNode's scale moves it together with the image.
         closeButton.localPosition = new Vector3(width * 0.5f, height * 0.5f, 0);
 
-        isLoading = false;;
+        isLoading = false;
     }
 
     void OnDestroy() {

@@ -48,18 +48,18 @@ public class RoomItem : MonoBehaviour {
     }
 
     public virtual void UpdateCloseButton() {
-        float categoryDensityPixelsPerInch = GlobalSettings.density;
+        float density = GlobalSettings.density;
         // Divides by the item's fit scale so the button and indicator keep a constant on-screen
         // size. For example, density 2 and scale 0.5 give a local scale of 4. A zero scale would
         // give an infinite value.
-        float localScaleToMetric = categoryDensityPixelsPerInch / transformNode.localScale.x;
+        float buttonScale = density / transformNode.localScale.x;
 
         var rotate = transformNode.localEulerAngles.z;
-        closeButton.transform.localScale = new Vector3(localScaleToMetric, localScaleToMetric, 1.0f);
+        closeButton.transform.localScale = new Vector3(buttonScale, buttonScale, 1.0f);
         // Counter-rotates the button so it stays upright when the content is turned.
         closeButton.transform.localEulerAngles = new Vector3(0.0f, 0.0f, -rotate);
 
-        loadingIndicator.transform.localScale = new Vector3(localScaleToMetric, localScaleToMetric, 1.0f);
+        loadingIndicator.transform.localScale = new Vector3(buttonScale, buttonScale, 1.0f);
     }
 
     public string GetId() {
