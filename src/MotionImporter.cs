@@ -260,7 +260,7 @@ public static class MotionImporter
     /// until a later key overwrites it, so the last key of a curve keeps 0. Two keys at equal times
     /// make the divisor zero and the slope infinite or NaN.
     /// </summary>
-    private static void CalculateTanget(List<Keyframe> keyframes, int current)
+    private static void CalculateTangent(List<Keyframe> keyframes, int current)
     {
         var prev = current - 1;
         // With a single key there is no segment yet, so nothing changes.
@@ -328,12 +328,10 @@ public static class MotionImporter
 
         // The number of components per key comes from the property names, not from the accessor,
         // so the two must agree.
-        var sampler_output = propertyNames.Length;
+        var componentCount = propertyNames.Length;
 
-        var curves = new AnimationCurve[sampler_output];
-        var lists = new List<Keyframe>[sampler_output];
-
-        uint sampler_size = (uint)sampler_output;
+        var curves = new AnimationCurve[componentCount];
+        var lists = new List<Keyframe>[componentCount];
 
         // This seeds the previous value passed to reverse. With four components it becomes
         // (0,0,0,1), the identity quaternion, so the first rotation key is compared against no
@@ -354,8 +352,8 @@ public static class MotionImporter
                 // glTF cubic-spline output stores, for each key, an in-tangent, a value and an
                 // out-tangent, each one component group wide. Example with 3 components at key 2:
                 // in-tangents sit at 18–20, values at 21–23 and out-tangents at 24–26.
-                index = i * ((int)sampler_size) * 3;
-                int value_index = (int)sampler_size;
+                index = i * componentCount * 3;
+                int value_index = componentCount;
                 float[] values = new float[propertyNames.Length];
                 for (int p = 0; p < values.Length; ++p)
                 {
@@ -371,12 +369,12 @@ public static class MotionImporter
                     if (lists[p] == null) lists[p] = new List<Keyframe>();
                     // Only the value passes through reverse; the tangents go into the key exactly
                     // as stored in the file.
-                    lists[p].Add(new Keyframe(time, reversed[p], output[index + p], output[index + p + ((int)sampler_size) * 2]));
+                    lists[p].Add(new Keyframe(time, reversed[p], output[index + p], output[index + p + componentCount * 2]));
                 }
             }
             else
             {
-                index = i * ((int)sampler_size);
+                index = i * componentCount;
                 float[] values = new float[propertyNames.Length];
                 for (int p = 0; p < values.Length; ++p)
                 {
@@ -399,7 +397,7 @@ public static class MotionImporter
                         lists[p].Add(new Keyframe(time, reversed[p], 0, 0));
                         if (lists[p].Count > 0)
                         {
-                            CalculateTanget(lists[p], lists[p].Count - 1);
+                            CalculateTangent(lists[p], lists[p].Count - 1);
                         }
                     }
                     else if (tangentMode == TangentMode.Constant)
@@ -562,12 +560,6 @@ public static class MotionImporter
                             baseRot = adjustor.initialOrientation[targetName];
                         }
 
-                        Quaternion usdzBaseRot = Quaternion.identity;
-                        if (adjustor.usdzInitialOrientation.ContainsKey(targetName))
-                        {
-                            usdzBaseRot = adjustor.usdzInitialOrientation[targetName];
-                        }
-
                         SetAnimationCurve(clip,
                             relativePath,
                             new[] { "localRotation.x", "localRotation.y", "localRotation.z", "localRotation.w" },
@@ -630,8 +622,6 @@ public static class MotionImporter
                                     nameFix = Quaternion.AngleAxis(-45f, new Vector3(1, 0, 0));
                                 }
 
-                                Quaternion tempRot = usdzBaseRot * target;
-
                                 float angle = 0;
                                 Vector3 axis = Vector3.zero;
 
@@ -643,9 +633,9 @@ public static class MotionImporter
                                 // Only the axis is carried into the avatar's frame through diff;
                                 // the angle stays the same. Example: a diff of 90° about Y turns
                                 // an axis of (1,0,0) into (0,0,-1).
-                                var ypos = diff * axis;
+                                var rotatedAxis = diff * axis;
 
-                                var trans = Quaternion.AngleAxis(angle, ypos);
+                                var trans = Quaternion.AngleAxis(angle, rotatedAxis);
 
                                 // The order of factors matters because quaternion products do not
                                 // commute. The rebuilt rotation is applied inside baseRot's frame,
@@ -705,7 +695,7 @@ public static class MotionImporter
                         // Empty names are dropped, and the rest become SkinnedMeshRenderer
                         // property paths of the form "blendShape.<name>". The number of remaining
                         // names sets the property count, and with it the per-key stride.
-                        var validBuendShapeNames = targetNames.Where(x => !string.IsNullOrEmpty(x))
+                        var validBlendShapeNames = targetNames.Where(x => !string.IsNullOrEmpty(x))
                             .Select(x => "blendShape." + x)
                             .ToArray();
 
@@ -717,7 +707,7 @@ public static class MotionImporter
 
                         SetAnimationCurve(clip,
                             relativePath,
-                            validBuendShapeNames,
+                            validBlendShapeNames,
                             input.ToArray(),
                             output.ToArray(),
                             sampler.interpolation,

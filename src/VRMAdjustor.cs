@@ -144,8 +144,8 @@ public class VRMAdjustor : MonoBehaviour
     public void ResetToInitialOrientation() {
         // Includes this object's own transform and inactive children are skipped, since
         // GetComponentsInChildren is called without includeInactive.
-        var model = GetComponentsInChildren<Transform>();
-        foreach (var tr in model) {
+        var transforms = GetComponentsInChildren<Transform>();
+        foreach (var tr in transforms) {
             // A transform is reset only when its name is mapped and the mapped node has a stored
             // rotation; all others keep their current rotation. With duplicate transform names,
             // every match receives the same rotation.
