@@ -4,7 +4,7 @@ using System.Reflection;
 using UnityEngine;
 using Xunit;
 
-/// <summary>J2: VRM models loaded through the real GLB/VRM reader, removed and loaded again.</summary>
+/// <summary>VRM models loaded through the real GLB/VRM reader, removed and loaded again.</summary>
 public class AvatarTests
 {
     static string Placeholder => Application.dataPath + "/Models/AvatarSample_A.vrm";

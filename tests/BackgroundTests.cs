@@ -1,7 +1,7 @@
 using UnityEngine;
 using Xunit;
 
-/// <summary>J6: the background picture fills the screen, is kept covering it, and gives way to a colour.</summary>
+/// <summary>The background picture fills the screen, is kept covering it, and gives way to a colour.</summary>
 public class BackgroundTests
 {
     [Fact]

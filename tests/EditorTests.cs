@@ -1,7 +1,7 @@
 using System.Linq;
 using Xunit;
 
-/// <summary>J15: the editor player's IMGUI buttons, its file panels and its mode switch.</summary>
+/// <summary>The editor player's IMGUI buttons, its file panels and its mode switch.</summary>
 public class EditorTests
 {
     [Fact]

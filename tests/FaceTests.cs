@@ -3,7 +3,7 @@ using UnityEngine;
 using VRM;
 using Xunit;
 
-/// <summary>J4: recorded facial motions played on the avatar; J5: the front camera's face driving it.</summary>
+/// <summary>Recorded facial motions played on the avatar; the front camera's face driving it.</summary>
 public class FaceTests
 {
     static float Value(Stage stage, string name) =>

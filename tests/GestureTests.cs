@@ -2,7 +2,7 @@ using System.Linq;
 using UnityEngine;
 using Xunit;
 
-/// <summary>J12, J13, J14: touch gestures for the camera, the room items and the background.</summary>
+/// <summary>Touch gestures for the camera, the room items and the background.</summary>
 public class GestureTests
 {
     static Stage Build(params string[] lines)

@@ -2,7 +2,7 @@ using System.Linq;
 using UnityEngine;
 using Xunit;
 
-/// <summary>J3: glTF motions on a mixamorig_ skeleton played on the avatar, stopped and removed.</summary>
+/// <summary>glTF motions on a mixamorig_ skeleton played on the avatar, stopped and removed.</summary>
 public class MotionTests
 {
     static Transform Bone(Stage stage, HumanBodyBones bone) =>

@@ -5,7 +5,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-/// <summary>J8 room pictures and videos, J9 overlays, J10 reset.</summary>
+/// <summary>Room pictures and videos, overlays, and the reset that clears them.</summary>
 public class RoomItemTests
 {
     static string Data(string name) => TestSupport.Data(name);
