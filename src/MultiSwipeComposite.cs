@@ -5,10 +5,10 @@ using UnityEngine.InputSystem.LowLevel;
 using UnityEngine.InputSystem.Controls;
 using System.ComponentModel;
 
-/// <sumary>
+/// <summary>
 /// Combines the delta of two touch inputs.
 /// Allows easy reacting to swipe gestures involving more than one finger.
-/// </sumary>
+/// </summary>
 [DisplayName("Multi Swipe Composite")]
 public class MultiSwipeComposite : InputBindingComposite<Vector2>
 {

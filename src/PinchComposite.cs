@@ -6,10 +6,10 @@ using UnityEngine.InputSystem.Controls;
 
 using System.ComponentModel;
 
-/// <sumary>
+/// <summary>
 /// Combines the delta of two touch inputs to calculate pinch in two directions.
 /// Allows easy reacting to pinch gestures, either just one of them or both.
-/// </sumary>
+/// </summary>
 [DisplayName("Pinch Composite")]
 public class PinchComposite : InputBindingComposite<float>
 {

@@ -7,9 +7,9 @@ using UnityEngine.InputSystem.Controls;
 using System.ComponentModel;
 
 
-/// <sumary>
+/// <summary>
 /// Combines the delta of two touch inputs to calculate rotation of the two fingers.
-/// </sumary>
+/// </summary>
 [DisplayName("Rotate Composite")]
 public class RotateComposite : InputBindingComposite<float>
 {

@@ -5,10 +5,10 @@ using UnityEngine.InputSystem.LowLevel;
 using UnityEngine.InputSystem.Controls;
 using System.ComponentModel;
 
-/// <sumary>
+/// <summary>
 /// Grabs the delta of a single touch input and returns it.
 /// Allows easy reacting to swipe gestures involving one finger.
-/// </sumary>
+/// </summary>
 [DisplayName("Single Swipe Composite")]
 public class SingleSwipeComposite : InputBindingComposite<Vector2>
 {

@@ -5,10 +5,10 @@ using UnityEngine.InputSystem.LowLevel;
 using UnityEngine.InputSystem.Controls;
 using System.ComponentModel;
 
-/// <sumary>
+/// <summary>
 /// Grabs the position of the touch input in progress and returns it.
 /// Allows easy reacting to swipe gestures involving one finger.
-/// </sumary>
+/// </summary>
 [DisplayName("Single Swipe Point Composite")]
 public class SingleSwipePointComposite : InputBindingComposite<Vector2>
 {
