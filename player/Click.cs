@@ -5,9 +5,8 @@ using UnityEngine;
 
 public static partial class Lines
 {
-    static partial void Click(Stage stage, string[] words, ref bool handled)
+    internal static void Click(Stage stage, string[] words)
     {
-        handled = true;
         if (words.Length == 3 && float.TryParse(words[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float x) &&
             float.TryParse(words[2], NumberStyles.Float, CultureInfo.InvariantCulture, out float y))
         {

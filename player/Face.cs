@@ -7,16 +7,16 @@ using UnityEngine;
 using UnityEngine.XR.ARFoundation;
 using UnityEngine.XR.ARKit;
 
+/// <summary>The input lines that stand for devices; each device's file adds its part.</summary>
 public static partial class Lines
 {
-    static partial void BuildDevices(Stage stage)
+    internal static void Devices(Stage stage)
     {
         stage.DeviceCamera.AddComponent<ARFaceManager>();
     }
 
-    static partial void Face(Stage stage, string[] words, ref bool handled)
+    internal static void Face(Stage stage, string[] words)
     {
-        handled = true;
         var angles = new float[3];
         var seen = new Dictionary<ARKitBlendShapeLocation, float>();
         bool ok = words.Length >= 4;

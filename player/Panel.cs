@@ -4,8 +4,5 @@ using SFB;
 
 public static partial class Lines
 {
-    static partial void AnswerPanel(string line, ref bool handled)
-    {
-        handled = StandaloneFileBrowser.Answer(line);
-    }
+    internal static bool Panel(string line) => StandaloneFileBrowser.Answer(line);
 }

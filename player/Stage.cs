@@ -175,9 +175,7 @@ public class Stage
     /// <summary>Runs one input line, then one frame (a `wait` line runs its own frames instead).</summary>
     public void Run(string line)
     {
-        bool handled = false;
-        Lines.Panel(line, ref handled);
-        if (handled)
+        if (Lines.Panel(line))
         {
             Frames(1);
             return;
@@ -203,28 +201,5 @@ public class Stage
                 break;
         }
         Frames(1);
-    }
-}
-
-/// <summary>The input lines that stand for devices; each device's file adds its part.</summary>
-public static partial class Lines
-{
-    static partial void Touch(Stage stage, string[] words, ref bool handled);
-    static partial void Release(Stage stage, string[] words, ref bool handled);
-    static partial void Click(Stage stage, string[] words, ref bool handled);
-    static partial void Face(Stage stage, string[] words, ref bool handled);
-    static partial void AnswerPanel(string line, ref bool handled);
-    static partial void BuildDevices(Stage stage);
-
-    internal static void Touch(Stage stage, string[] words) { bool h = false; Touch(stage, words, ref h); Unknown(words, h); }
-    internal static void Release(Stage stage, string[] words) { bool h = false; Release(stage, words, ref h); Unknown(words, h); }
-    internal static void Click(Stage stage, string[] words) { bool h = false; Click(stage, words, ref h); Unknown(words, h); }
-    internal static void Face(Stage stage, string[] words) { bool h = false; Face(stage, words, ref h); Unknown(words, h); }
-    internal static void Panel(string line, ref bool handled) => AnswerPanel(line, ref handled);
-    internal static void Devices(Stage stage) => BuildDevices(stage);
-
-    static void Unknown(string[] words, bool handled)
-    {
-        if (!handled) Debug.Log("No device for the line: " + string.Join(" ", words));
     }
 }

@@ -7,17 +7,15 @@ using UnityEngine.InputSystem.LowLevel;
 
 public static partial class Lines
 {
-    static partial void Touch(Stage stage, string[] words, ref bool handled)
+    internal static void Touch(Stage stage, string[] words)
     {
-        handled = true;
         if (!Finger(words, 4, out int finger, out var position)) return;
         var phase = Touchscreen.current.touches[finger].press.isPressed ? TouchPhase.Moved : TouchPhase.Began;
         InputSystem.QueueStateEvent(Touchscreen.current, new TouchState { touchId = finger, phase = phase, position = position });
     }
 
-    static partial void Release(Stage stage, string[] words, ref bool handled)
+    internal static void Release(Stage stage, string[] words)
     {
-        handled = true;
         if (!Finger(words, 2, out int finger, out _)) return;
         var position = Touchscreen.current.touches[finger].position.ReadValue();
         InputSystem.QueueStateEvent(Touchscreen.current, new TouchState { touchId = finger, phase = TouchPhase.Ended, position = position });
